@@ -112,29 +112,7 @@ namespace FlashProgrammer
                                 NeedsFrameResend = true;
                         } while (!haveITransmit && (!NeedsFrameResend) && parent.Continue);
 
-                        // Progress is updated after each answered frame; for example, block 2 of 4
-                        // gives 50.
-                        parent.Progress = 100.0 / (double)(blocks) * (double)x;
-
-                        // Calculate left time
-                        TimeSpan ts = DateTime.Now - startTime;
-                        TimeSpan tsOne = TimeSpan.FromMilliseconds(ts.TotalMilliseconds / x);
-                        // Remaining time is the average time per block times (blocks + 1 - x); for
-                        // example, 10 s after block 2 of 4 gives 15 s.
-                        TimeSpan leftTime = TimeSpan.FromMilliseconds((blocks + 1 - x) * tsOne.TotalMilliseconds);
-                        string status = "Sending File";
-                        for (int i = 0; i < 3; i++)
-                        {
-                            // Between zero and three dots are shown, so the text cycles every 12
-                            // blocks.
-                            if (i < (x % 12) / 3)
-                                status += ".";
-                            else
-                                status += " ";
-                        }
-
-                        parent.TimeLeftStr = leftTime.Hours.ToString("D2") + ":" + leftTime.Minutes.ToString("D2") + ":" + leftTime.Seconds.ToString("D2");
-                        parent.Status = status;
+                        ShowProgress(parent, x, blocks, startTime);
                     }
                 }
 
@@ -162,7 +140,37 @@ namespace FlashProgrammer
             return true;
         }
 
-        private ushort Xmodem_calc_CRC(byte[] buffer, int offset, int count)
+        /// <summary>
+        /// Sets Progress, TimeLeftStr and Status on parent after block x of blocks was answered.
+        /// </summary>
+        internal static void ShowProgress(IProcessor parent, int x, int blocks, DateTime startTime)
+        {
+            // Progress is updated after each answered frame; for example, block 2 of 4
+            // gives 50.
+            parent.Progress = 100.0 / (double)(blocks) * (double)x;
+
+            // Calculate left time
+            TimeSpan ts = DateTime.Now - startTime;
+            TimeSpan tsOne = TimeSpan.FromMilliseconds(ts.TotalMilliseconds / x);
+            // Remaining time is the average time per block times (blocks + 1 - x); for
+            // example, 10 s after block 2 of 4 gives 15 s.
+            TimeSpan leftTime = TimeSpan.FromMilliseconds((blocks + 1 - x) * tsOne.TotalMilliseconds);
+            string status = "Sending File";
+            for (int i = 0; i < 3; i++)
+            {
+                // Between zero and three dots are shown, so the text cycles every 12
+                // blocks.
+                if (i < (x % 12) / 3)
+                    status += ".";
+                else
+                    status += " ";
+            }
+
+            parent.TimeLeftStr = leftTime.Hours.ToString("D2") + ":" + leftTime.Minutes.ToString("D2") + ":" + leftTime.Seconds.ToString("D2");
+            parent.Status = status;
+        }
+
+        internal static ushort Xmodem_calc_CRC(byte[] buffer, int offset, int count)
         {
             ushort crc = 0;
             for (int i = offset; i < offset + count; ++i)
