@@ -108,7 +108,7 @@ namespace FlashProgrammer
                                 haveITransmit = true;
 
                             // NAK
-                            if (singleByte[0] == 15)
+                            if (singleByte[0] == 0x15)
                                 NeedsFrameResend = true;
                         } while (!haveITransmit && (!NeedsFrameResend) && parent.Continue);
 
