@@ -20,6 +20,9 @@ namespace Logs
             // LogWrite logs only when the setting reads "true".
             Boolean.TryParse(ConfigurationManager.AppSettings["Logs"], out _Logging);//true, Logging is Done, else false, no logging
 
+            // Write needs the log folder, which may not exist yet.
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\Honeywell\\FlashProgrammer");
+
             LogWrite("\r\n\r\n Program started");//logging start of our pogram
         }
 
