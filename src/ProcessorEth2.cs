@@ -33,6 +33,7 @@ namespace FlashProgrammer
         private double _progress;
         private string _timeLeftStr = "";
         private Thread _workThread;
+        private Thread _stoppedThread;
         private bool _canStop = true;
         private MainWindow _parent;
         private bool _indetermined = false;
@@ -788,10 +789,15 @@ namespace FlashProgrammer
 
         /// <summary>
         /// _cont is reset before the new thread starts, so an earlier Stop does not end this run at
-        /// once.
+        /// once. A worker that Stop left still finishing is waited for first, so that it cannot
+        /// resume.
         /// </summary>
         public void Run(String portName)
         {
+            if (_stoppedThread != null)
+            {
+                _stoppedThread.Join();
+            }
             _cont = true;
             this.IsDone = false;
             _portName = portName;
@@ -816,6 +822,7 @@ namespace FlashProgrammer
             if (_workThread != null)
             {
                 _cont = false;
+                _stoppedThread = _workThread;
                 _workThread = null;
                 if (!this.IsDone)
                 {

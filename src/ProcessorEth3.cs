@@ -21,6 +21,7 @@ namespace FlashProgrammer
         private double _progress;
         private bool _canStop = true;
         private Thread _workThread;
+        private Thread _stoppedThread;
         private string _timeLeftStr = "";
         private string _portName = "COM1";
         private bool _cont = true;
@@ -772,7 +773,12 @@ namespace FlashProgrammer
         public void Run(string portName)
         {
             // _cont must be reset before the thread starts. A previous Stop or Cancel leaves it
-            // false, and every step would be skipped.
+            // false, and every step would be skipped. A worker that Stop or Cancel left still
+            // finishing is waited for first, so that it cannot resume.
+            if (_stoppedThread != null)
+            {
+                _stoppedThread.Join();
+            }
             _cont = true;
             IsDone = false;
             _portName = portName;
@@ -794,6 +800,7 @@ namespace FlashProgrammer
             if (_workThread != null)
             {
                 _cont = false;
+                _stoppedThread = _workThread;
                 _workThread = null;
                 if (!IsDone)
                     Status = "Stopping...";
@@ -809,6 +816,7 @@ namespace FlashProgrammer
             if (_workThread != null)
             {
                 _cont = false;
+                _stoppedThread = _workThread;
             }
             CanCancel = false;
             _cancelled = true;

@@ -16,6 +16,7 @@ namespace FlashProgrammer
 		private string _status;
 		private double _progress;
 		private Thread _workThread;
+		private Thread _stoppedThread;
 
 		private MainWindow _parent;
 		private bool _indetermined;
@@ -995,6 +996,9 @@ namespace FlashProgrammer
 		//---------------------------------------------------
         public void Run(string portName)
         {
+			// A worker that Stop left still finishing is waited for, so that it cannot resume.
+			if (_stoppedThread != null)
+				_stoppedThread.Join();
 			_cont = true;
 			IsDone = false;
 			_portName = portName;
@@ -1013,10 +1017,11 @@ namespace FlashProgrammer
         public void Stop()
         {
 			// Only clears the flags; the worker sees _cont at its loop checks and finishes on its
-			// own, and this call does not wait for it.
+			// own, and this call does not wait for it (the next Run does).
 			if (_workThread != null)
 			{
 				_cont = false;
+				_stoppedThread = _workThread;
 				_workThread = null;
 
 				if (!IsDone)

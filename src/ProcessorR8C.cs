@@ -21,6 +21,7 @@ namespace FlashProgrammer
         private string _timeLeftStr = "";
 
         private Thread _workThread;
+        private Thread _stoppedThread;
         private MainWindow _parent;
         private bool _indetermined;
         private string _filePath;
@@ -1248,7 +1249,12 @@ namespace FlashProgrammer
         public void Run(string portName)
         {
             // Reset before the thread starts, because Stop leaves _cont false and IsDone may still
-            // be true from a previous run.
+            // be true from a previous run. A worker that Stop left still finishing is waited for
+            // first, so that it cannot resume.
+            if (_stoppedThread != null)
+            {
+                _stoppedThread.Join();
+            }
             _cont = true;
             IsDone = false;
             _portName = portName;
@@ -1275,6 +1281,7 @@ namespace FlashProgrammer
                 // The reference is cleared at once, so IsRunning reads false while the worker may
                 // still be finishing its current step. Clearing _cont is what makes the worker
                 // leave its loops.
+                _stoppedThread = _workThread;
                 _workThread = null;
 
                 if (!IsDone)

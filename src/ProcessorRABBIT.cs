@@ -34,6 +34,7 @@ namespace FlashProgrammer
         private string _status;
         private double _progress;
         private Thread _workThread;
+        private Thread _stoppedThread;
         private MainWindow _parent;
         private bool _indetermined;
         private string _filePath;
@@ -1237,9 +1238,14 @@ namespace FlashProgrammer
 
         /// <summary>
         /// _cont is reset before the thread starts, so a previous Stop does not cancel the new run.
+        /// A worker that Stop left still finishing is waited for first, so that it cannot resume.
         /// </summary>
         public void Run(string portName)
         {
+            if (_stoppedThread != null)
+            {
+                _stoppedThread.Join();
+            }
             _cont = true;
             IsDone = false;
             _portName = portName;
@@ -1263,6 +1269,7 @@ namespace FlashProgrammer
                 _cont = false;
                 // IsRunning reads false as soon as Stop returns, even while the worker is still
                 // finishing.
+                _stoppedThread = _workThread;
                 _workThread = null;
                 if (IsDone == false)
                 {
