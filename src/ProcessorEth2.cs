@@ -776,9 +776,8 @@ namespace FlashProgrammer
 
             this.CanStop = true;
             this.IsDone = true;
-            // Set even after a failure, so a progress of 100 alone does not mean success;
-            // StatusCode tells.
-            this.Progress = 100;
+            // Full on success, empty after a failure or a stop.
+            this.Progress = this.StatusCode == 0 ? 100 : 0;
             while (this.Continue)
             {
                 System.Threading.Thread.Sleep(50);

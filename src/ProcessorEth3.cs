@@ -759,7 +759,7 @@ namespace FlashProgrammer
 
             CanStop = true;
             IsDone = true;
-            Progress = 100;
+            Progress = StatusCode == 0 ? 100 : 0;
             // The thread stays alive after finishing until Stop or Cancel clears the continue
             // flag, so the result remains shown until then.
             while (Continue)

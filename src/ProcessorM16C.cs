@@ -983,7 +983,7 @@ namespace FlashProgrammer
 			// Marks the run done, then keeps the thread alive until Continue turns false. Only
 			// then is _workThread cleared.
 			IsDone = true;
-			Progress = 100;
+			Progress = StatusCode == 0 ? 100 : 0;
 			while (Continue)
 				Thread.Sleep(50);
 

@@ -1233,7 +1233,7 @@ namespace FlashProgrammer
             }
 
             IsDone = true;
-            Progress = 100;
+            Progress = StatusCode == 0 ? 100 : 0;
 
             // After finishing, the thread stays alive, and IsRunning stays true, until Stop or the
             // UI clears Continue.

@@ -1223,7 +1223,7 @@ namespace FlashProgrammer
             // After finishing, the thread waits until Stop clears Continue; only then does it
             // release _workThread.
             IsDone = true;
-            Progress = 100;
+            Progress = StatusCode == 0 ? 100 : 0;
             while (Continue == true)
             {
                 System.Threading.Thread.Sleep(50);
