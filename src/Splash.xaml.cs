@@ -29,6 +29,7 @@ namespace FlashProgrammer
                 // Interval is in milliseconds, so the splash closes about 2.8 seconds after
                 // loading.
                 timer.Interval = 2800;
+                timer.AutoReset = false;
                 timer.Elapsed += new ElapsedEventHandler(TimerElapsed);
                 timer.Start();
             }
