@@ -32,11 +32,8 @@ namespace FlashProgrammer
                 // Open the file.
                 using (FileStream pilotFile = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
-                    // load the file size from the length of the file.
-                    this._fileBuffer = new Byte[pilotFile.Length];
-
-                    // load the entire file into the buffer.
-                    pilotFile.Read(this._fileBuffer, 0, (int)pilotFile.Length);
+                    // load the entire file; BinaryReader reads on until every byte has arrived.
+                    this._fileBuffer = new BinaryReader(pilotFile).ReadBytes((int)pilotFile.Length);
 
                     // scan for the terminator 0xCC.
                     for (int x = 0; x < this._fileBuffer.Length; x++)

@@ -473,8 +473,8 @@ namespace FlashProgrammer
                 {
                     using (FileStream MyFile = new FileStream(_filePath, FileMode.Open, FileAccess.Read))
                     {
-                        _file = new byte[MyFile.Length];
-                        MyFile.Read(_file, 0, _file.Length);
+                        // BinaryReader reads on until every byte has arrived.
+                        _file = new BinaryReader(MyFile).ReadBytes((int)MyFile.Length);
                     }
                 }
                 catch (System.IO.IOException)

@@ -21,11 +21,8 @@ namespace FlashProgrammer
                 // Open the file.
                 using (FileStream pilotFile = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
-                    // allocate space for the file.
-                    this._fileBuffer = new Byte[pilotFile.Length];
-
-                    // read the file into the buffer.
-                    pilotFile.Read(this._fileBuffer, 0, (int)pilotFile.Length);
+                    // read the whole file; BinaryReader reads on until every byte has arrived.
+                    this._fileBuffer = new BinaryReader(pilotFile).ReadBytes((int)pilotFile.Length);
 
                     // mark the file as present.
                     this._isFilePresent = true;
