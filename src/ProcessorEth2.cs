@@ -354,8 +354,9 @@ namespace FlashProgrammer
 
         private Eth2Status GetStatus(SerialPort port)
         {
-            // Up to five attempts. A timeout or IO error moves to the next attempt. Any attempt
-            // that completes returns at once, with Unknown_cmd if the reply was not accepted.
+            // Up to five attempts. A missing ack, a timeout or an IO error moves to the next
+            // attempt. Any attempt that completes returns at once, with Unknown_cmd if the reply
+            // was not accepted.
             Eth2Status retVal = Eth2Status.Unknown_cmd;
             for (int a = 5; a > 0 && _cont; a--)
             {
@@ -363,12 +364,9 @@ namespace FlashProgrammer
                 {
                     //Writes out command;
                     byte[] message = StellarisPacket.GetStatusPacket();
-                    // Resends the whole command until an ack arrives. Only an exception from the
-                    // read ends this loop without an ack.
-                    do
-                    {
-                        port.Write(message, 0, message.Length);
-                    } while (!this.GetAck(port));
+                    port.Write(message, 0, message.Length);
+                    if (!this.GetAck(port))
+                        continue;
 
                     List<byte> packet = new List<byte>();
                     byte leadingByte = 0;
@@ -487,6 +485,12 @@ namespace FlashProgrammer
                 }
             }
 
+            // With no file there is nothing to send.
+            if (_file == null)
+            {
+                return false;
+            }
+
             // Drops bytes left from the bootloader switch, so the first ack read sees only the
             // reply to the download command.
             port.DiscardInBuffer();
@@ -495,18 +499,19 @@ namespace FlashProgrammer
             System.Threading.Thread.Sleep(100);
 
             byte[] message = StellarisPacket.GetDownloadPacket(0, _file.Length);
+            // Resent until it is acknowledged or the run is stopped.
             do
             {
                 port.Write(message, 0, message.Length);
-            } while (!this.GetAck(port));
+            } while (!this.GetAck(port) && _cont);
 
 
             if (this.GetStatus(port) == Eth2Status.Success)
             {
                 int newPt = 0;
                 int step = 0;
-                // total counts whole 76-byte chunks. For example, 760 bytes gives total 10, so
-                // each acknowledged chunk adds 10 percent.
+                // total counts whole 76-byte chunks, for the time left. Progress is the share of
+                // the file's bytes acknowledged so far.
                 int total = _file.Length / 76;
 
                 DateTime lastTime = DateTime.Now;
@@ -554,7 +559,7 @@ namespace FlashProgrammer
                         newPt += length;
                         step++;
 
-                        this.Progress = 100.0 / total * step;
+                        this.Progress = 100.0 / _file.Length * newPt;
                         // Time left is the average time per chunk so far times the chunks left.
                         // Example: 20 s after 10 of 100 chunks gives 2 s each, so (100 + 1 - 10) *
                         // 2 = 182 s, shown as 00:03:02.
