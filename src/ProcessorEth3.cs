@@ -99,8 +99,12 @@ namespace FlashProgrammer
             }
             catch (Exception)
             {
-                // If the image cannot be read, only the Processor row is listed and _isIsomVersion
-                // stays false.
+                // If the image cannot be read, or is shorter than the 48 bytes of its header, only
+                // the Processor row is listed and _isIsomVersion stays false.
+                return;
+            }
+            if (_fileInfo.Length < 48)
+            {
                 return;
             }
 
@@ -589,6 +593,11 @@ namespace FlashProgrammer
                 {
                     return false;
                 }
+            }
+            // With no file there is nothing to send.
+            if (_file == null)
+            {
+                return false;
             }
 
             Thread.Sleep(50);
