@@ -310,8 +310,8 @@ namespace FlashProgrammer
 
 					Thread.Sleep(50);
 					// With true, CheckFlash only sets the ID and communication flags and returns
-					// true without port I/O.
-					fRet = CheckFlash(true, port);
+					// true without port I/O; a rate that OpenPort did not find fails the attempt.
+					fRet = fRet && CheckFlash(true, port);
 					if (fRet && _cont)
 						fRet = SendBytesM16C(port);
 				}
@@ -732,6 +732,7 @@ namespace FlashProgrammer
 
 					if (!_cont)
 					{
+						fRet = false;
 						break;
 					}
 				}
