@@ -396,15 +396,15 @@ namespace FlashProgrammer
                     port.DiscardOutBuffer();
                     port.DiscardInBuffer();
 
-                    //attempt to change baudrate to 57600
-                    ChangeBaudrateM16C(port.BaudRate, 57600, port);
+                    //attempt to change baudrate to 57600, once the 9600 code has been echoed
+                    bInitResult = bInitResult && ChangeBaudrateM16C(port.BaudRate, 57600, port);
                     // The chip is sent both rate codes while still at 9600, and only then does the
                     // local port switch. Switching first would lose the echoes.
                     port.BaudRate = 57600;
 
                     // With true, CheckFlash does no port I/O and only marks the ID and
-                    // communication as accepted.
-                    bInitResult = CheckFlash(true, port);
+                    // communication as accepted; a failed handshake or rate change fails the try.
+                    bInitResult = bInitResult && CheckFlash(true, port);
 
                     if(bInitResult && _cont)
                     {
@@ -505,9 +505,7 @@ namespace FlashProgrammer
                 _acceptedID = true;
 
                 //make the image .mot file
-                _file.MakeImageMOT(_filePath);
-
-                return true;
+                return _file.MakeImageMOT(_filePath);
             }
 
             //sends command to try and read the ID if first failed
@@ -559,8 +557,8 @@ namespace FlashProgrammer
             //checks for correct ID
             int nedgu = CheckID(port);
 
-            // Only -1 (no status reply) makes this method fail. A rejected ID (0) falls through
-            // and still returns true, with _acceptedID cleared.
+            // No status reply (-1) and a rejected ID (0) make this method fail; only an accepted
+            // ID goes on, with the image loaded.
             switch (nedgu)
             {
                 case -1:
@@ -568,7 +566,7 @@ namespace FlashProgrammer
 
                 case 0:
                     _acceptedID = false;
-                    break;
+                    return false;
 
                 case 1:
                     _acceptedID = true;
