@@ -456,6 +456,12 @@ namespace FlashProgrammer
 
             }
             
+            // A file without the end marker leaves no triplet: the stop sequence was never sent.
+            if (buffer == null)
+            {
+                return false;
+            }
+
             // Sends the triplet held when the loop ended; for the end marker this is the marker
             // itself, sent after the stop sequence.
             SendByte(buffer[0], port);
@@ -579,7 +585,7 @@ namespace FlashProgrammer
 
             // The target replies with a 16-bit checksum of the body, low byte first, which must
             // match the local checksum seeded with 0xCCCC.
-            port.Read(checkSumArray, 0, 2);
+            ReadExactly(port, checkSumArray, 0, 2);
             ushort target = BitConverter.ToUInt16(checkSumArray, 0);
             DoChecksum(buffer, ref checkSumResp);
             if (target != checkSumResp)
@@ -727,10 +733,25 @@ namespace FlashProgrammer
         }
 
         /// <summary>
+        /// Reads count bytes into buffer at offset, over as many reads as they take to arrive. A
+        /// read timeout throws TimeoutException.
+        /// </summary>
+        private int ReadExactly(SerialPort port, byte[] buffer, int offset, int count)
+        {
+            int read = 0;
+            while (read < count)
+            {
+                read += port.Read(buffer, offset + read, count - read);
+            }
+            return read;
+        }
+
+        /// <summary>
         /// Reads one frame: 9 header bytes, then the body whose length is in header bytes 5 and 6,
         /// then 2 checksum bytes. The body is kept in _rxBody for ReadBoardInfo. Incoming bytes are
-        /// not unescaped here. Returns true whenever the reads complete; a read timeout throws
-        /// TimeoutException, which ProgramProc catches.
+        /// not unescaped here. Returns true when the header checksum and the frame checksum, both
+        /// low byte first, match the ones computed here; a read timeout throws TimeoutException,
+        /// which ProgramProc catches.
         /// </summary>
         private bool ReceivePacket(SerialPort port)
         {
@@ -740,7 +761,7 @@ namespace FlashProgrammer
             int bytesReceived = 0;
             port.ReadTimeout = 5000;
 
-            bytesReceived += port.Read(_rxPacket, 0, 9);			// Read the header and first two bytes of body.
+            bytesReceived += ReadExactly(port, _rxPacket, 0, 9);			// Read the header and first two bytes of body.
 
             byte first = _rxPacket[7];
             byte second = _rxPacket[8];
@@ -757,22 +778,22 @@ namespace FlashProgrammer
             // Little-endian length. Example: bytes 5 and 6 of 0x87 and 0x00 give 135.
             calcBodySize = (ushort)((_rxPacket[5] & 0x00FF) + (_rxPacket[6] << 8));
 
-            bytesReceived += port.Read(_rxPacket, 9, (int)calcBodySize);
+            bytesReceived += ReadExactly(port, _rxPacket, 9, (int)calcBodySize);
 
             _rxBody = new byte[calcBodySize];
             Array.Copy(_rxPacket, 9, _rxBody, 0, calcBodySize);
 
-            bytesReceived += port.Read(_rxPacket, 9 + calcBodySize, 2);
+            bytesReceived += ReadExactly(port, _rxPacket, 9 + calcBodySize, 2);
             
-            byte checkSum1 = _rxPacket[bytesReceived - 1];
+            byte checkSum1 = _rxPacket[bytesReceived - 2];
             
-            byte checkSum2 = _rxPacket[bytesReceived];
+            byte checkSum2 = _rxPacket[bytesReceived - 1];
             
             checkSumLastThree = 0;
             byte[] tmp = new byte[bytesReceived - 3];
             Array.Copy(_rxPacket, 1, tmp, 0, bytesReceived - 3);
             DoChecksum(tmp, ref checkSumLastThree);
-            return true;
+            return checkSum == (first | (second << 8)) && checkSumLastThree == (checkSum1 | (checkSum2 << 8));
         }
 
         /// <summary>
