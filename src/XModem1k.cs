@@ -22,7 +22,7 @@ namespace FlashProgrammer
             byte[] Buff = new byte[1024 + 5];
             int x, blocks;
             int num_bytes = filebuff.Length;
-            int fileneedscreafter = 0;
+            int bytesSent = 0;
 
             // Blocks are counted rounding up; for example, 2500 bytes gives 3 blocks.
             if ((filebuff.Length % 1024) > 0)
@@ -32,7 +32,6 @@ namespace FlashProgrammer
 
             //File transmission in 1024 bytes blocks for xmodem 1k
             parent.Status = "Sending File";
-            int Frame;
             int BytesToSend = 0;
             DateTime startTime = DateTime.Now;
 
@@ -63,10 +62,9 @@ namespace FlashProgrammer
                     Buff[2] = ((byte)(~x));
 
                     //Data fill in the frame
-                    BytesToSend = Math.Min(1024, (filebuff.Length - fileneedscreafter));
-                    Frame = 3;
-                    Array.Copy(filebuff, fileneedscreafter, Buff, Frame, BytesToSend);
-                    fileneedscreafter = fileneedscreafter + BytesToSend;
+                    BytesToSend = Math.Min(1024, (filebuff.Length - bytesSent));
+                    Array.Copy(filebuff, bytesSent, Buff, 3, BytesToSend);
+                    bytesSent = bytesSent + BytesToSend;
 
                     //In case last frame and file need less data then frame can hold
                     if (BytesToSend < 1024)
@@ -92,25 +90,25 @@ namespace FlashProgrammer
                     {
                         port.Write(Buff, 0, Buff.Length);
 
-                        byte[] singleByte;
-                        bool haveITransmit = false;
+                        byte[] reply;
+                        bool acked = false;
                         NeedsFrameResend = false;
 
                         //Wait for response
                         do
                         {
-                            singleByte = new byte[20];
+                            reply = new byte[20];
                             // Only the first byte read is checked. Bytes after it in the same read
                             // are dropped.
-                            port.Read(singleByte, 0, 20);
+                            port.Read(reply, 0, 20);
                             // ACK
-                            if (singleByte[0] == 6)
-                                haveITransmit = true;
+                            if (reply[0] == 6)
+                                acked = true;
 
                             // NAK
-                            if (singleByte[0] == 0x15)
+                            if (reply[0] == 0x15)
                                 NeedsFrameResend = true;
-                        } while (!haveITransmit && (!NeedsFrameResend) && parent.Continue);
+                        } while (!acked && (!NeedsFrameResend) && parent.Continue);
 
                         ShowProgress(parent, x, blocks, startTime);
                     }
@@ -147,7 +145,7 @@ namespace FlashProgrammer
         {
             // Progress is updated after each answered frame; for example, block 2 of 4
             // gives 50.
-            parent.Progress = 100.0 / (double)(blocks) * (double)x;
+            parent.Progress = 100.0 / blocks * x;
 
             // Calculate left time
             TimeSpan ts = DateTime.Now - startTime;
