@@ -19,10 +19,10 @@ namespace FlashProgrammer
             try
             {
                 // Open the file.
-                using (FileStream pilotFile = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read))
+                using (FileStream file = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
                     // read the whole file; BinaryReader reads on until every byte has arrived.
-                    this._fileBuffer = new BinaryReader(pilotFile).ReadBytes((int)pilotFile.Length);
+                    this._fileBuffer = new BinaryReader(file).ReadBytes((int)file.Length);
 
                     // mark the file as present.
                     this._isFilePresent = true;
