@@ -443,7 +443,7 @@ namespace FlashProgrammer
                 {
                     value = (byte)port.ReadByte();
                 } while (value == 0); //Clears out packets with 100% chance of being garbage.
-                if (value == 0xCC) return true;
+                if (value == (byte)StellarisCommand.Ack) return true;
                 return false;
             }
             catch (System.IO.IOException)
@@ -508,24 +508,24 @@ namespace FlashProgrammer
 
             if (this.GetStatus(port) == Eth2Status.Success)
             {
-                int newPt = 0;
+                int sent = 0;
                 int step = 0;
                 // total counts whole 76-byte chunks, for the time left. Progress is the share of
                 // the file's bytes acknowledged so far.
                 int total = _file.Length / 76;
 
-                DateTime lastTime = DateTime.Now;
+                DateTime startTime = DateTime.Now;
 
                 try
                 {
-                    while (newPt < _file.Length && _cont)
+                    while (sent < _file.Length && _cont)
                     {
                         // The last chunk may be shorter than 76 bytes.
-                        int length = Math.Min(76, _file.Length - newPt);
-                        byte[] tFile = new byte[length];
-                        Array.Copy(_file, newPt, tFile, 0, length);
+                        int length = Math.Min(76, _file.Length - sent);
+                        byte[] chunk = new byte[length];
+                        Array.Copy(_file, sent, chunk, 0, length);
 
-                        message = StellarisPacket.GetSendPacket(tFile);
+                        message = StellarisPacket.GetSendPacket(chunk);
                         int a = 5;
 
                         bool success = false;
@@ -556,16 +556,16 @@ namespace FlashProgrammer
 
                         //For Status Display
 
-                        newPt += length;
+                        sent += length;
                         step++;
 
-                        this.Progress = 100.0 / _file.Length * newPt;
+                        this.Progress = 100.0 / _file.Length * sent;
                         // Time left is the average time per chunk so far times the chunks left.
                         // Example: 20 s after 10 of 100 chunks gives 2 s each, so (100 + 1 - 10) *
                         // 2 = 182 s, shown as 00:03:02.
-                        TimeSpan ts = DateTime.Now - lastTime;
-                        TimeSpan ts2 = TimeSpan.FromMilliseconds(ts.TotalMilliseconds / step);
-                        TimeSpan ts4 = TimeSpan.FromMilliseconds((total + 1 - step) * ts2.TotalMilliseconds);
+                        TimeSpan elapsed = DateTime.Now - startTime;
+                        TimeSpan timePerChunk = TimeSpan.FromMilliseconds(elapsed.TotalMilliseconds / step);
+                        TimeSpan timeLeft = TimeSpan.FromMilliseconds((total + 1 - step) * timePerChunk.TotalMilliseconds);
                         String sendText = "Sending File";
                         // step % 54 / 18 cycles through 0, 1 and 2 every 18 chunks, giving that
                         // many dots. Spaces pad the text to a constant width.
@@ -579,9 +579,9 @@ namespace FlashProgrammer
                         }
 
                         TimeLeftStr = String.Format("{0:D2}:{1:D2}:{2:D2}",
-                                                             ts4.Hours,
-                                                             ts4.Minutes,
-                                                             ts4.Seconds);
+                                                             timeLeft.Hours,
+                                                             timeLeft.Minutes,
+                                                             timeLeft.Seconds);
                         Status = sendText;
 
                     }
