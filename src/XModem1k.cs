@@ -148,11 +148,11 @@ namespace FlashProgrammer
             parent.Progress = 100.0 / blocks * x;
 
             // Calculate left time
-            TimeSpan ts = DateTime.Now - startTime;
-            TimeSpan tsOne = TimeSpan.FromMilliseconds(ts.TotalMilliseconds / x);
+            TimeSpan elapsed = DateTime.Now - startTime;
+            TimeSpan timePerBlock = TimeSpan.FromMilliseconds(elapsed.TotalMilliseconds / x);
             // Remaining time is the average time per block times (blocks + 1 - x); for
             // example, 10 s after block 2 of 4 gives 15 s.
-            TimeSpan leftTime = TimeSpan.FromMilliseconds((blocks + 1 - x) * tsOne.TotalMilliseconds);
+            TimeSpan leftTime = TimeSpan.FromMilliseconds((blocks + 1 - x) * timePerBlock.TotalMilliseconds);
             string status = "Sending File";
             for (int i = 0; i < 3; i++)
             {
