@@ -128,13 +128,13 @@ namespace FlashProgrammer
             }
 
             tmpData = new byte[MAX_VER_CHARS];
-            Array.Copy(_fileInfo, 32, tmpData, 0, 8);
+            Array.Copy(_fileInfo, 32, tmpData, 0, MAX_VER_CHARS);
             _version = Encoding.ASCII.GetString(tmpData);
             _descriptionList.Add("Version");
             _valueList.Add(_version);
 
             tmpData = new byte[MAX_VER_CHARS];
-            Array.Copy(_fileInfo, 40, tmpData, 0, 8);
+            Array.Copy(_fileInfo, 40, tmpData, 0, MAX_VER_CHARS);
             _build = Encoding.ASCII.GetString(tmpData);
             _descriptionList.Add("Build");
             _valueList.Add(_build);
@@ -358,7 +358,7 @@ namespace FlashProgrammer
             {
                 do
                 {
-                    line = line + ((char)port.ReadChar()).ToString();
+                    line = line + ((char)port.ReadChar());
                     Thread.Sleep(50);
                 }
                 while (!line.Contains(StrToCompare) && _cont);
@@ -392,16 +392,13 @@ namespace FlashProgrammer
             {
                 try
                 {
-                    line = line + ((char)port.ReadChar()).ToString();
+                    line = line + ((char)port.ReadChar());
                 }
                 catch (TimeoutException)
                 {
                 }
-                catch (System.IO.IOException ex)
+                catch (System.IO.IOException)
                 {
-                    string s = ex.Message;
-                    s = ex.HelpLink;
-                    s = ex.Source;
                     CanCancel = false;
                     return false;
                 }
@@ -650,9 +647,8 @@ namespace FlashProgrammer
                     start = DateTime.Now;
                     return (WaitFor_C_or_NAK(port, out bCheckSumUse));
                 }
-                catch (UnauthorizedAccessException ex)
+                catch (UnauthorizedAccessException)
                 {
-                    string s = ex.Message;
                     MessageBox.Show("Port already in use.", "Initialization Process Failed.");
                     return false;
                 }
@@ -727,11 +723,9 @@ namespace FlashProgrammer
                         Progress = -1;
 
                         string resp;
-                        string buf = "Checking: ";
 
-                        Status = buf;
+                        Status = "Checking: ";
 
-                        finished = true;
                         finished = WaitForUpgradeFinish(port, out resp);
                         if (!finished && _cont)
                         {
