@@ -297,8 +297,8 @@ namespace FlashProgrammer
 		{
 			port.ReadTimeout = 5000;
 			bool fRet = false;
-			bool nRet = true;
-			while (fRet == false && nRet && _cont)
+			bool retry = true;
+			while (fRet == false && retry && _cont)
 			{
 				try
 				{
@@ -338,7 +338,7 @@ namespace FlashProgrammer
 											"Initialization Process Failed.",
 											System.Windows.MessageBoxButton.YesNo)
 						== System.Windows.MessageBoxResult.No)
-						nRet = false;
+						retry = false;
 				}
 			}
 			return fRet;
@@ -554,23 +554,23 @@ namespace FlashProgrammer
 			{
 				if (flashType == false)
 				{
-					byte[] strRecvBuf = new byte[2];
-					byte[] strSendBuf = { 0x70 };
+					byte[] recvBuf = new byte[2];
+					byte[] sendBuf = { 0x70 };
 					bool fRet = false;
 					do
 					{
 						port.DiscardOutBuffer();
 						port.DiscardInBuffer();
-						port.Write(strSendBuf, 0, 1);
+						port.Write(sendBuf, 0, 1);
 
-						if (2 <= port.Read(strRecvBuf, 0, 2))
+						if (2 <= port.Read(recvBuf, 0, 2))
 						{
 							fRet = true;
 							_acceptedComm = true;
 						}
 					} while (fRet == false && _cont);
 
-					int nTemp = (strRecvBuf[1] >> 2) & (0x03);
+					int nTemp = (recvBuf[1] >> 2) & (0x03);
 					if (nTemp == 0)
 						_acceptedID = false;
 					else if (1 == nTemp)
@@ -578,8 +578,8 @@ namespace FlashProgrammer
 					else if (3 == nTemp)
 						_acceptedID = true;
 
-					strSendBuf[0] = 0x50;
-					port.Write(strSendBuf, 0, 1);
+					sendBuf[0] = 0x50;
+					port.Write(sendBuf, 0, 1);
 					Thread.Sleep(50);
 
 				}
@@ -613,21 +613,21 @@ namespace FlashProgrammer
 		private bool GetFileAddress(ref int nStartAddress, ref int nEndAddress, int nDigit)
 		{
 			byte[] Page = new byte[256];
-			LineImage LP;
+			LineImage line;
 			int nAddress = 0;
-			Boolean flag1 = true;
+			Boolean firstPage = true;
 			for (int i = 0; i < 4096; i++)
 			{
 
-				LP = _file.GetPage(ref Page, i);
-				if (LP == null)
+				line = _file.GetPage(ref Page, i);
+				if (line == null)
 					continue;
 
 				nAddress = i * 256;
-				if (flag1)
+				if (firstPage)
 				{
 					nStartAddress = nAddress;
-					flag1 = false;
+					firstPage = false;
 				}
 				nEndAddress = nAddress + 256 - 1;
 			}
@@ -713,8 +713,8 @@ namespace FlashProgrammer
 					TimeSpan spentTime = DateTime.Now - startTime;
 					// Average time per page so far times pages left; 10 pages in 5 s leaves 90
 					// pages at 500 ms each, shown as 00:00:45. Days are not shown.
-					TimeSpan timePerSector = TimeSpan.FromMilliseconds(spentTime.TotalMilliseconds / progressed);
-					TimeSpan timeLeft = TimeSpan.FromMilliseconds((target - progressed) * timePerSector.TotalMilliseconds);
+					TimeSpan timePerPage = TimeSpan.FromMilliseconds(spentTime.TotalMilliseconds / progressed);
+					TimeSpan timeLeft = TimeSpan.FromMilliseconds((target - progressed) * timePerPage.TotalMilliseconds);
 
 					string strStatus = "Sending File";
 					// Appends progressed % 4 dots, padded with spaces to three characters, so the
