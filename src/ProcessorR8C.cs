@@ -463,7 +463,7 @@ namespace FlashProgrammer
 
             byte[] byteRes = new byte[2] { 0, 0 };
             byte[] byteTemp = new byte[1] { 0x70 };
-            bool bComProblem = true;
+            bool replyRead = true;
 
 
             //Loop until no problem has been detected
@@ -480,13 +480,13 @@ namespace FlashProgrammer
                 try
                 {
                     port.Read(byteRes, 0, 2);
-                    // Despite its name, true here means a reply was read and ends the loop. The
-                    // loop repeats only after a timeout the user chose to retry.
-                    bComProblem = true;
+                    // A reply ends the loop; it repeats only after a timeout the user chose to
+                    // retry.
+                    replyRead = true;
                 }
                 catch (TimeoutException)
                 {
-                    bComProblem = false;
+                    replyRead = false;
                     //signal a communcation error and ask for a retry
                     if (MessageBox.Show("There has been a communication error proceeding the read data function. Retry?",
                                        "Error!", MessageBoxButton.YesNo) == MessageBoxResult.No)
@@ -495,7 +495,7 @@ namespace FlashProgrammer
                     }
                 }
             }
-            while (!bComProblem);
+            while (!replyRead);
 
             //if an id has been received
             if ((3 & (byteRes[1] >> 2)) == 3)
@@ -555,11 +555,11 @@ namespace FlashProgrammer
             Thread.Sleep(50);
 
             //checks for correct ID
-            int nedgu = CheckID(port);
+            int idResult = CheckID(port);
 
             // No status reply (-1) and a rejected ID (0) make this method fail; only an accepted
             // ID goes on, with the image loaded.
-            switch (nedgu)
+            switch (idResult)
             {
                 case -1:
                     return false;
@@ -616,7 +616,7 @@ namespace FlashProgrammer
         private bool StrToByte(ref byte byteHex, string strHex)
         {
             //the parameter byteHex must start out as 0xFF
-            if ((byte)0xff != byteHex)
+            if (0xff != byteHex)
             {
                 // Reached when the target byte was not preset to 0xFF. The byte is then left
                 // untouched, which is why callers set each id byte to 0xFF right before the call.
@@ -634,7 +634,7 @@ namespace FlashProgrammer
             }
 
             //converts the string sent to it as a parameter to a byte value
-            for (int i = 0; i < (int)strHex.Length; i++)
+            for (int i = 0; i < strHex.Length; i++)
             {
                 // Each pass shifts the value left by one hex digit and the byte cast drops the
                 // overflow, so two digits push the starting 0xFF out entirely. Example: "3A" gives
@@ -707,7 +707,7 @@ namespace FlashProgrammer
                 {
                     byte[] RcvArr = new byte[2] { 0, 0 };
                     byte[] ReadSta1 = new byte[1] { 0x70 };
-                    bool nTryCount = false;
+                    bool statusRead = false;
                     //loop until a response has been read or the user has cancelled
                     do
                     {
@@ -722,11 +722,11 @@ namespace FlashProgrammer
                         if (port.Read(RcvArr, 0, 2) >= 2)
                         {
 
-                            nTryCount = true;
+                            statusRead = true;
                             _acceptedComm = true;
                         }
                     }
-                    while (!nTryCount && _cont);
+                    while (!statusRead && _cont);
 
                     switch (3 & (RcvArr[1] >> 2))
                     {
@@ -842,7 +842,7 @@ namespace FlashProgrammer
             }
 
             //few estimations
-            int nDalayTime = 40;
+            int nDelayTime = 40;
             // This also catches an image with no populated pages, where both addresses stay 0.
             if (nStartAddress >= nEndAddress)
             {
@@ -902,7 +902,7 @@ namespace FlashProgrammer
 
                 //actually sends the data to the chip
                 port.Write(bytSendBuffer, 0, 3 + 0x100);
-                Thread.Sleep(nDalayTime);
+                Thread.Sleep(nDelayTime);
 
                 //asks if the send was ok
                 port.ReadTimeout = 5000;
@@ -915,15 +915,15 @@ namespace FlashProgrammer
 
                 nowCnt++;
 
-                Progress = 100.0f / ((double)totalCnt) * nowCnt;
+                Progress = 100.0f / totalCnt * nowCnt;
 
-                TimeSpan timeLeft = (DateTime.Now - timeStarted);
+                TimeSpan timeSpent = DateTime.Now - timeStarted;
 
                 // Remaining time = average time per page so far × pages left. Example: 10 pages in
                 // 5 s is 500 ms each, so with 40 pages left this shows 00:00:20.
-                TimeSpan averageTimePage = TimeSpan.FromMilliseconds(((double)timeLeft.TotalMilliseconds / (double)nowCnt));
+                TimeSpan averageTimePage = TimeSpan.FromMilliseconds(timeSpent.TotalMilliseconds / nowCnt);
 
-                TimeSpan calcTimeLeft = TimeSpan.FromMilliseconds( (totalCnt - (double)nowCnt) * averageTimePage.TotalMilliseconds);
+                TimeSpan calcTimeLeft = TimeSpan.FromMilliseconds( (totalCnt - nowCnt) * averageTimePage.TotalMilliseconds);
 
                 string statusText = "Sending File";
 
@@ -931,7 +931,7 @@ namespace FlashProgrammer
                 // keeps its width. Example: page 5 gives "Sending File.  ".
                 for (int i1 = 0; i1 < 3; i1++)
                 {
-                    if ((double)i1 < (double)nowCnt % 4.0)
+                    if (i1 < nowCnt % 4.0)
                         statusText += ".";
                     else
                         statusText += " ";
@@ -1004,7 +1004,7 @@ namespace FlashProgrammer
         {
             // General status check with inverted sense: it returns true on error, including when
             // the user declines a retry, and false when the error bit is clear.
-            bool nTryCount = false;
+            bool statusRead = false;
 
             byte[] RcvArr = new byte[2] { 0, 0 };
             byte[] ReadSta1 = new byte[1] { 0x70 };
@@ -1031,7 +1031,7 @@ namespace FlashProgrammer
                     //reads result of status register 1
                     port.Read(RcvArr, 0, 2);
 
-                    nTryCount = true;
+                    statusRead = true;
                 }
                 catch (IOException)
                 {
@@ -1056,7 +1056,7 @@ namespace FlashProgrammer
                     }
                 }
                 
-            } while( !nTryCount && _cont);
+            } while( !statusRead && _cont);
 
             //standard cleanup error checks
 
@@ -1094,8 +1094,8 @@ namespace FlashProgrammer
         //changes the baudrate from one to another
         private bool ChangeBaudrateM16C(int dwNowB, int dwNewB, SerialPort port)
         {
-            byte[] sendstyle = new byte[1] { (byte)BaudRateToSendStyle(dwNowB) };
-            byte[] waitstyle = new byte[1] { (byte)BaudRateToSendStyle(dwNewB) };
+            byte[] sendstyle = new byte[1] { BaudRateToSendStyle(dwNowB) };
+            byte[] waitstyle = new byte[1] { BaudRateToSendStyle(dwNewB) };
 
             port.DiscardInBuffer();
             port.DiscardOutBuffer();
