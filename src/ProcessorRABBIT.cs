@@ -374,7 +374,7 @@ namespace FlashProgrammer
                 Thread.Sleep(500);
                 port.Write(resetString, 0, 3);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return false;
             }
@@ -528,8 +528,8 @@ namespace FlashProgrammer
             
 
 
-            // Seed for the pilot body checksum. The cast keeps the low 16 bits, 0xCCCC.
-            ushort checkSumResp = 0x0000CCCC;
+            // Seed for the pilot body checksum.
+            ushort checkSumResp = 0xCCCC;
 
             byte[] buffer = new byte[_pilotFile.Header._size - 1];
 
@@ -566,7 +566,7 @@ namespace FlashProgrammer
                 i = i + 1;
                 // The divisor is _size, not _size - 1, so the bar ends just short of 100. Example:
                 // size 1001 gives 1000 bytes and 99.9%.
-                Progress = (100.0 / (double)_pilotFile.Header._size) * i;
+                Progress = (100.0 / _pilotFile.Header._size) * i;
 
                 TimeSpan totalsofar = DateTime.Now - start;
                 TimeSpan avgTrip = TimeSpan.FromMilliseconds(totalsofar.TotalMilliseconds / i);
@@ -729,7 +729,7 @@ namespace FlashProgrammer
         {
             byte[] dataArr = IntToByteArray(baud);
             // Message type 0x06; the body is the new rate as 4 little-endian bytes.
-            SendPacket(port, 0x00, (byte)0x06, dataArr, 0);
+            SendPacket(port, 0x00, 0x06, dataArr, 0);
         }
 
         /// <summary>
@@ -756,7 +756,7 @@ namespace FlashProgrammer
         private bool ReceivePacket(SerialPort port)
         {
             ushort checkSum = 0;
-            ushort checkSumLastThree = 0;
+            ushort frameCheckSum = 0;
             ushort calcBodySize = 0;
             int bytesReceived = 0;
             port.ReadTimeout = 5000;
@@ -767,9 +767,6 @@ namespace FlashProgrammer
             byte second = _rxPacket[8];
             
 
-            int baud = port.BaudRate;
-           
-
             checkSum = 0;
             byte[] bytesToChecksum = new byte[6];
             Array.Copy(_rxPacket, 1, bytesToChecksum, 0, 6);
@@ -778,7 +775,7 @@ namespace FlashProgrammer
             // Little-endian length. Example: bytes 5 and 6 of 0x87 and 0x00 give 135.
             calcBodySize = (ushort)((_rxPacket[5] & 0x00FF) + (_rxPacket[6] << 8));
 
-            bytesReceived += ReadExactly(port, _rxPacket, 9, (int)calcBodySize);
+            bytesReceived += ReadExactly(port, _rxPacket, 9, calcBodySize);
 
             _rxBody = new byte[calcBodySize];
             Array.Copy(_rxPacket, 9, _rxBody, 0, calcBodySize);
@@ -789,11 +786,11 @@ namespace FlashProgrammer
             
             byte checkSum2 = _rxPacket[bytesReceived - 1];
             
-            checkSumLastThree = 0;
+            frameCheckSum = 0;
             byte[] tmp = new byte[bytesReceived - 3];
             Array.Copy(_rxPacket, 1, tmp, 0, bytesReceived - 3);
-            DoChecksum(tmp, ref checkSumLastThree);
-            return checkSum == (first | (second << 8)) && checkSumLastThree == (checkSum1 | (checkSum2 << 8));
+            DoChecksum(tmp, ref frameCheckSum);
+            return checkSum == (first | (second << 8)) && frameCheckSum == (checkSum1 | (checkSum2 << 8));
         }
 
         /// <summary>
@@ -837,9 +834,9 @@ namespace FlashProgrammer
 
             byte[] txHd = new byte[9];	// Will hold the processed header once done.
 
-            txHd[0] = (byte)0x7e;
-            txHd[1] = (byte)2;
-            txHd[2] = (byte)0;
+            txHd[0] = 0x7e;
+            txHd[1] = 2;
+            txHd[2] = 0;
             txHd[3] = ApplicationType;
             txHd[4] = MessageType;
             txHd[5] = (byte)(txBodySize & 0x000000FF);
@@ -972,7 +969,7 @@ namespace FlashProgrammer
             byte ramsize;
             ReadBoardInfo(port, out IDBlock, out boardtype, out ramsize, out flashid, out cpuid, out div19200);
 
-            return (ushort)flashid;
+            return flashid;
         }
 
         /// <summary>
@@ -1048,10 +1045,10 @@ namespace FlashProgrammer
                 }
 
                 packetcount++;
-                Progress = (100.0 / ((double)_programFile.FileBuffer.Length)) * (packetcount * 128);
+                Progress = (100.0 / _programFile.FileBuffer.Length) * (packetcount * 128);
 
                 TimeSpan totalsofar = DateTime.Now - start;
-                TimeSpan avgTrip = TimeSpan.FromMilliseconds(totalsofar.TotalMilliseconds / (double)packetcount);
+                TimeSpan avgTrip = TimeSpan.FromMilliseconds(totalsofar.TotalMilliseconds / packetcount);
                 // Packets remaining uses integer division of the length by 128.
                 TimeSpan timeleft = TimeSpan.FromMilliseconds((((_programFile.FileBuffer.Length / 128) - packetcount)) * avgTrip.TotalMilliseconds);
 
@@ -1093,12 +1090,12 @@ namespace FlashProgrammer
                     passed = true;
 
                 }
-                catch (UnauthorizedAccessException e)
+                catch (UnauthorizedAccessException)
                 {
                     MessageBox.Show("Port already in use.","Initialization Process Failed.");
                     return false;
                 }
-                catch (IOException e)
+                catch (IOException)
                 {
                     passed = false;
                 }
@@ -1127,7 +1124,7 @@ namespace FlashProgrammer
                 SerialPortFixer.Execute(_portName);       
         
             }
-            catch(Exception e)
+            catch (Exception)
             {}
             bool pass = true;
             StatusCode = -1;
@@ -1224,18 +1221,18 @@ namespace FlashProgrammer
                         }
                     }
                 }
-                catch (IOException e)
+                catch (IOException)
                 {
                     Status = "Error on port!";
                     Progress = 0;
                 }
-                catch (TimeoutException e)
+                catch (TimeoutException)
                 {
                     Status = "Error on port!";
                     Progress = 0;
                 }
             }
-            catch (ThreadAbortException e)
+            catch (ThreadAbortException)
             {
                 _workThread = null;
                 return;
